@@ -1,0 +1,61 @@
+#region
+
+using NativePlayerWrap;
+
+#endregion
+
+namespace MediaSourcePlayer.MediaSource.FileSource
+{
+    partial class FileMediaSource
+    {
+        private class ErrorState : StateBase
+        {
+            #region Constructors
+
+            public ErrorState(FileMediaSource context)
+                : base(context)
+            {
+            }
+
+            #endregion
+
+            #region Overrides of StateBase
+
+            public override void Accept()
+            {
+                if (Context.PlayerIntPtr != System.IntPtr.Zero)
+                {
+                    NativePlayer.ReleasePlayer(Context.PlayerIntPtr);
+                    Context.PlayerIntPtr = System.IntPtr.Zero;
+                }
+            }
+
+            #region Info
+
+            public override MediaSourceStatus Status { get { return MediaSourceStatus.Error; } }
+
+            #endregion
+
+            public override void SwitchOff()
+            {
+            }
+
+            public override void SetPosition(uint position)
+            {
+            }
+
+            public override void Open(System.IntPtr windowHandle) { }
+            public override void Play() { }
+
+            public override void ShowNextFrame() { }
+            public override void ShowPrevFrame() { }
+            public override void Pause() { }
+
+            public override void Stop() { }
+
+            public override void Close() { }
+
+            #endregion
+        }
+    }
+}
