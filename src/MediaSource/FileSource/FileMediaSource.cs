@@ -14,7 +14,7 @@ namespace MediaSourcePlayer.MediaSource.FileSource
     /// <summary>
     /// Провайдер медиапотока. Реализация положения на состояниях.
     /// </summary>
-    internal partial class FileMediaSource : MediaSourceBase
+    public partial class FileMediaSource : MediaSourceBase
     {
         #region Fields
 
@@ -45,6 +45,9 @@ namespace MediaSourcePlayer.MediaSource.FileSource
         protected bool IsOpen;
 
         protected bool IsInit;
+
+        // a seek made while paused is applied when play resumes (see PlayingState)
+        protected bool NeedToUpdatePosition;
 
         protected Uri FileUri;
 
@@ -231,7 +234,6 @@ namespace MediaSourcePlayer.MediaSource.FileSource
         private void GoToEndedState()
         {
             CurrentState = _mediaEndedState;
-            RaiseMediaEnded();
         }
 
         #endregion

@@ -56,10 +56,10 @@ namespace MediaSourcePlayer.MediaSource.FileSource
                 }
 
 
-                if (NeedToUpdatePosition)
+                if (Context.NeedToUpdatePosition)
                 {
                     SetPosition((uint)Context._position.TotalMilliseconds);
-                    NeedToUpdatePosition = false;
+                    Context.NeedToUpdatePosition = false;
                 }
 
                 GetStreamInfo();

@@ -16,8 +16,6 @@ namespace MediaSourcePlayer.MediaSource.FileSource
             private const int INITIAL_FRAME_WIDTH = 320;
             private const int INITIAL_FRAME_HEIGHT = 240;
 
-            protected bool NeedToUpdatePosition;
-
             protected readonly FileMediaSource Context;
 
             #endregion
@@ -106,7 +104,7 @@ namespace MediaSourcePlayer.MediaSource.FileSource
             public virtual void SetPosition(UInt32 position)
             {
                 Context._position = TimeSpan.FromMilliseconds(position);
-                NeedToUpdatePosition = true;
+                Context.NeedToUpdatePosition = true;
             }
 
             public virtual void ProcessMediaEnded()
