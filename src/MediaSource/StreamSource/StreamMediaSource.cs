@@ -13,7 +13,7 @@ using Timer = System.Timers.Timer;
 
 namespace MediaSourcePlayer.MediaSource.StreamSource
 {
-    internal class StreamMediaSource : MediaSourceBase
+    public class StreamMediaSource : MediaSourceBase
     {
         private const string NATIVE_PLAYER_PROCESS_PATH = "GarvolixVssDec.exe";
         private IStream _deviceStream;
@@ -282,7 +282,7 @@ namespace MediaSourcePlayer.MediaSource.StreamSource
         private void StartProcess(string args)
         {
             var currentDirectory = Directory.GetCurrentDirectory();
-            var pathToPlayerProcess = string.Format(@"{0}\{1}", currentDirectory, NATIVE_PLAYER_PROCESS_PATH);
+            var pathToPlayerProcess = Path.Combine(currentDirectory, NATIVE_PLAYER_PROCESS_PATH);
             var startInfo = new ProcessStartInfo(pathToPlayerProcess, args)
                            {
                                UseShellExecute = false,
@@ -292,7 +292,10 @@ namespace MediaSourcePlayer.MediaSource.StreamSource
 
             _nativePlayerProcess = Process.Start(startInfo);
             if(_nativePlayerProcess!=null)
+            {
               _nativePlayerProcess.Exited += NativePlayerProcessOnExited;
+              _nativePlayerProcess.EnableRaisingEvents = true;
+            }
         }
 
         private void IpcServerOnNewMessageEvent(object sender, MessageEventArgs e)

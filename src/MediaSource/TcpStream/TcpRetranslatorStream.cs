@@ -10,7 +10,7 @@ using Entities.DeviceOriented;
 
 namespace MediaSourcePlayer.MediaSource.TcpStream
 {
-    internal class TcpRetranslatorStream : IStream
+    public class TcpRetranslatorStream : IStream
     {
         private CancellationTokenSource _cancellationTokenSource;
         private TcpClient _client;
