@@ -125,7 +125,7 @@ namespace MediaSourcePlayer {
                 new PropertyMetadata(false, OriginalAspectRatioPropertyChangedCallback));
 
         /// <summary>
-        /// Reruns the margin logic in OnRenderSizeChanged when the flag flips, passing DesiredSize
+        /// Reruns the margin logic in OnRenderSizeChanged when the flag flips, passing RenderSize
         /// as the new size; nothing changes while no source is open.
         /// </summary>
         private static void OriginalAspectRatioPropertyChangedCallback(DependencyObject dependencyObject,
@@ -134,7 +134,7 @@ namespace MediaSourcePlayer {
             var mediaPlayer = dependencyObject as MediaPlayer;
             if (mediaPlayer != null)
             {
-                mediaPlayer.OnRenderSizeChanged(new SizeChangedInfo(mediaPlayer, mediaPlayer.DesiredSize, true, true));
+                mediaPlayer.OnRenderSizeChanged(new SizeChangedInfo(mediaPlayer, mediaPlayer.RenderSize, true, true));
             }
         }
 
