@@ -20,15 +20,9 @@ namespace MediaSourcePlayer.MediaSource
         protected double _volume;
         protected bool _isSoundEnabled;
 
-        private StreamInfo _streamInfo = new StreamInfo();
-
         #endregion
 
-        protected StreamInfo StreamInfo
-        {
-            get { return _streamInfo; }
-            set { _streamInfo = value; }
-        }
+        protected StreamInfo StreamInfo { get; set; } = new StreamInfo();
 
         #region Implementation of IMediaSource
 
