@@ -276,14 +276,15 @@ namespace MediaSourcePlayer {
         private static void StatePropertyChangedCallback(DependencyObject dependencyObject,
             DependencyPropertyChangedEventArgs eventArgs)
         {
-            // WPF calls this only when the value really changes, so MediaFailed fires once on
-            // entering Error and not again for a repeated Error write; leaving Error raises
-            // nothing.
+            // WPF calls this only when the value really changes, so StateChanged fires once for
+            // each change, and MediaFailed once on entering Error and not again for a repeated
+            // Error write; leaving Error raises no MediaFailed.
+            var player = dependencyObject as MediaPlayer;
+            if (player == null)
+                return;
+            player.RaiseStateChanged();
             if ((MediaPlayerState)eventArgs.NewValue == MediaPlayerState.Error) {
-                var player = dependencyObject as MediaPlayer;
-                if (player != null) {
-                    player.RaiseFailedEvent(new RoutedEventArgs());
-                }
+                player.RaiseFailedEvent(new RoutedEventArgs());
             }
 
         }
@@ -662,10 +663,10 @@ namespace MediaSourcePlayer {
                 dialog.ShowDialog();
                 return;
             }
+            // Cancels any running series before the shared fields are overwritten.
+            CancelSnapshotSeries();
             _directoryPath = directoryPath;
             _filename = fileName;
-            // Cancels any running series before the shared count and interval are overwritten.
-            CancelSnapshotSeries();
             _snapCount = count;
             _snapInterval = interval;
 
@@ -1328,7 +1329,11 @@ namespace MediaSourcePlayer {
         public void Dispose()
         {
             // The children are cleared first so the host leaves the visual tree before the host
-            // and the WinForms control are disposed. The media source is not closed here.
+            // and the WinForms control are disposed. The media source is not closed here, but it
+            // no longer reaches this player, and a running snapshot series is cancelled.
+            CancelSnapshotSeries();
+            if (_mediaSource != null)
+                DettachMediaSourceEvents(_mediaSource);
             ControlHostElement.Children.Clear();
             HwndControlHost.Dispose();
             HwndControl.Dispose();

@@ -463,6 +463,7 @@ namespace MediaSourcePlayer.MediaSource.FileSource
         public override void Dispose()
         {
             Close();
+            GC.SuppressFinalize(this);
         }
 
         ~FileMediaSource()

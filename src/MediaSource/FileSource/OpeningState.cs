@@ -39,6 +39,7 @@ namespace MediaSourcePlayer.MediaSource.FileSource
                     return;
                 }
 
+                IsOriginalAspectRatio = IsOriginalAspectRatio;
                 Context.GoToStoppedState();
             }
 

@@ -179,10 +179,10 @@ namespace MediaSourcePlayer.MediaSource.FileSource
 
                 set
                 {
+                    Context._isOriginalAspectRatio = value;
                     if (Context.PlayerIntPtr == IntPtr.Zero)
                         return;
 
-                    Context._isOriginalAspectRatio = value;
                     NativePlayer.SetStretchMode(Context.PlayerIntPtr, Context._isOriginalAspectRatio);
                 }
             }

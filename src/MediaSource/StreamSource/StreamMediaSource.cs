@@ -281,8 +281,8 @@ namespace MediaSourcePlayer.MediaSource.StreamSource
 
         private void StartProcess(string args)
         {
-            var currentDirectory = Directory.GetCurrentDirectory();
-            var pathToPlayerProcess = Path.Combine(currentDirectory, NATIVE_PLAYER_PROCESS_PATH);
+            var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            var pathToPlayerProcess = Path.Combine(baseDirectory, NATIVE_PLAYER_PROCESS_PATH);
             var startInfo = new ProcessStartInfo(pathToPlayerProcess, args)
                            {
                                UseShellExecute = false,
@@ -459,11 +459,18 @@ namespace MediaSourcePlayer.MediaSource.StreamSource
         public override void Dispose()
         {
             Close();
+            GC.SuppressFinalize(this);
         }
 
         private void NativePlayerProcessOnExited(object sender, EventArgs eventArgs)
         {
-           Close(); 
+            ((Process)sender).Dispose();
+            lock (_lockObject)
+            {
+                // a decoder that a later Open has replaced closes nothing
+                if (sender == _nativePlayerProcess)
+                    Close();
+            }
         }
         
         private static T ByteArrayToStructure<T>(byte[] bytes)

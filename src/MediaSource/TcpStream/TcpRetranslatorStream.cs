@@ -14,6 +14,7 @@ namespace MediaSourcePlayer.MediaSource.TcpStream
     {
         private CancellationTokenSource _cancellationTokenSource;
         private TcpClient _client;
+        private readonly IPEndPoint _ipEndPoint;
         private NetworkStream _inStream;
         private EventHandler<FrameDataEventArgs> _eventHandler;
         private EventHandler<StreamStatusChangedEventArgs> StreamStatusChangedHandler;
@@ -21,6 +22,7 @@ namespace MediaSourcePlayer.MediaSource.TcpStream
         private object _eventHandlerLockObject = new object( );
         public TcpRetranslatorStream( IPEndPoint ipEndPoint,int vendor )
         {
+            _ipEndPoint = ipEndPoint;
             _client = new TcpClient( ipEndPoint.Address.ToString( ),ipEndPoint.Port );
             DeviceVendorType = vendor;
         }
@@ -29,34 +31,40 @@ namespace MediaSourcePlayer.MediaSource.TcpStream
         {
             ConnectToClient( );
             _cancellationTokenSource = new CancellationTokenSource( );
-            Task.Factory.StartNew( ReceiveData,_cancellationTokenSource.Token );
+            var client = _client;
+            var inStream = _inStream;
+            var token = _cancellationTokenSource.Token;
+            Task.Factory.StartNew( ( ) => ReceiveData( client,inStream,token ),token );
         }
 
         private void Close( )
         {
             _cancellationTokenSource.Cancel( );
+            _client.Close( );
         }
 
         private void ConnectToClient( )
         {
+            if( !_client.Connected )
+                _client = new TcpClient( _ipEndPoint.Address.ToString( ),_ipEndPoint.Port );
             _inStream = _client.GetStream( );
         }
 
-        private void ReceiveData( )
+        private void ReceiveData( TcpClient client,NetworkStream inStream,CancellationToken token )
         {
             try
             {
                 do
                 {
-                    var c = _inStream.Read( _bytes,0,_bytes.Length );
+                    var c = inStream.Read( _bytes,0,_bytes.Length );
                     if( c <= 0 )
                         break;
                     SendBytes( _bytes,c );
-                } while( !_cancellationTokenSource.IsCancellationRequested );
+                } while( !token.IsCancellationRequested );
             }
             finally
             {
-                _client.Close( );
+                client.Close( );
             }
         }
 
@@ -85,7 +93,7 @@ namespace MediaSourcePlayer.MediaSource.TcpStream
                         _eventHandler += value;
                     }
 
-                    if( _eventHandler.GetInvocationList( ).Length == 1 )
+                    if( eHandler == null && _eventHandler.GetInvocationList( ).Length == 1 )
                         StartReceive( );
                 }
             }
