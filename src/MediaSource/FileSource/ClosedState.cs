@@ -23,7 +23,7 @@ namespace MediaSourcePlayer.MediaSource.FileSource
 
             public override void Accept()
             {
-                if (Context.PreviewState != null && Context.PlayerIntPtr != System.IntPtr.Zero)
+                if (Context.PreviousState != null && Context.PlayerIntPtr != System.IntPtr.Zero)
                 {
                     NativePlayer.ReleasePlayer(Context.PlayerIntPtr);
                     Context.PlayerIntPtr = System.IntPtr.Zero;

@@ -69,7 +69,7 @@ namespace MediaSourcePlayer.MediaSource.FileSource
             MediaEndedCallback = OnMediaEndedCallback;
 
             InitStates();
-            PreviewState = null;
+            PreviousState = null;
             CurrentState = _closedState;
         }
 
@@ -139,14 +139,14 @@ namespace MediaSourcePlayer.MediaSource.FileSource
 
         #region State
 
-        private StateBase PreviewState { get; set; }
+        private StateBase PreviousState { get; set; }
 
         private StateBase CurrentState
         {
             get { return _currentState; }
             set
             {
-                PreviewState = _currentState;
+                PreviousState = _currentState;
 
                 if (_currentState != null)
                 {

@@ -23,7 +23,7 @@ namespace MediaSourcePlayer.MediaSource.FileSource
 
             public override void Accept()
             {
-                if (Context.PreviewState != this)
+                if (Context.PreviousState != this)
                 {
                     NativePlayer.Pause(Context.PlayerIntPtr);
                 }

@@ -24,9 +24,9 @@ namespace MediaSourcePlayer.MediaSource.FileSource
 
             public override void Accept()
             {
-                if (Context.PreviewState == Context._playingState
+                if (Context.PreviousState == Context._playingState
                     ||
-                    Context.PreviewState == Context._pausedState)
+                    Context.PreviousState == Context._pausedState)
                 {
                     NativePlayer.Stop(Context.PlayerIntPtr);
                 }

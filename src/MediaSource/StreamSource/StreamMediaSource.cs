@@ -95,7 +95,7 @@ namespace MediaSourcePlayer.MediaSource.StreamSource
             CurrentState = _closedState;
 
         }
-        private StateBase PreviewState { get; set; }
+        private StateBase PreviousState { get; set; }
 
         private StateBase CurrentState
         {
@@ -110,11 +110,11 @@ namespace MediaSourcePlayer.MediaSource.StreamSource
             {
                 lock (_lockObj)
                 {
-                PreviewState = CurrentState;
+                PreviousState = CurrentState;
                 _currentState = value;
-                    if (PreviewState != null)
+                    if (PreviousState != null)
                     {
-                        PreviewState.SwitchOff();
+                        PreviousState.SwitchOff();
                     }
                 _currentState.Accept();
                 RaiseStateChanged();
@@ -751,7 +751,7 @@ namespace MediaSourcePlayer.MediaSource.StreamSource
             public override void Accept()
             {
                 Context.StopGettingDataFromStream();
-                if (Context.PreviewState != null && Context._ipcServer != null)
+                if (Context.PreviousState != null && Context._ipcServer != null)
                 {
                     SendMessage((ushort)Commands.Stop);
                     Context.StopCommunication();
