@@ -592,18 +592,18 @@ namespace MediaSourcePlayer {
                     // This is the height the picture needs at full width. At 800x300 with a 16:9
                     // ratio it is 800/1.778, about 450, which exceeds 300, so the picture is
                     // fitted to the height instead.
-                    int newWidthMargin = (int)(sizeInfo.NewSize.Width / _mediaSource.OriginalFrameSize.AspectRatio);
-                    if (newWidthMargin > sizeInfo.NewSize.Height) {
-                        int newHeightMargin = (int)(sizeInfo.NewSize.Height * _mediaSource.OriginalFrameSize.AspectRatio);
+                    int heightAtFullWidth = (int)(sizeInfo.NewSize.Width / _mediaSource.OriginalFrameSize.AspectRatio);
+                    if (heightAtFullWidth > sizeInfo.NewSize.Height) {
+                        int widthAtFullHeight = (int)(sizeInfo.NewSize.Height * _mediaSource.OriginalFrameSize.AspectRatio);
                         // Continuing the 800x300 example: 300*1.778 gives 533, so each side gets
                         // (800-533)/2, about 133.5 pixels of margin.
-                        var widthMargin = (((sizeInfo.NewSize.Width - newHeightMargin)) / 2);
+                        var widthMargin = (sizeInfo.NewSize.Width - widthAtFullHeight) / 2;
                         HwndControlHost.Margin = new Thickness(widthMargin, 0, widthMargin, 0);
                     }
                     else {
                         // At 400x400 with a 16:9 ratio the full-width height is 225, so the top
                         // and bottom each get (400-225)/2, or 87.5 pixels.
-                        double heightMargin = (((sizeInfo.NewSize.Height - newWidthMargin)) / 2);
+                        double heightMargin = (sizeInfo.NewSize.Height - heightAtFullWidth) / 2;
                         HwndControlHost.Margin = new Thickness(0, heightMargin, 0, heightMargin);
                     }
                 }
