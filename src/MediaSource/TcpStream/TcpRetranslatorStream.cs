@@ -184,10 +184,8 @@ namespace MediaSourcePlayer.MediaSource.TcpStream
                 do
                 {
                     comparand = handler;
-                    EventHandler<StreamStatusChangedEventArgs> value2 = (EventHandler<StreamStatusChangedEventArgs>)Delegate.Combine(
-                        comparand,value );
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<StreamStatusChangedEventArgs>>(
-                        ref this.StreamStatusChangedHandler,value2,comparand );
+                    handler = Interlocked.CompareExchange( ref this.StreamStatusChangedHandler,
+                        (EventHandler<StreamStatusChangedEventArgs>)Delegate.Combine( comparand,value ),comparand );
                 } while( handler != comparand );
             }
             remove
@@ -197,10 +195,8 @@ namespace MediaSourcePlayer.MediaSource.TcpStream
                 do
                 {
                     comparand = handler;
-                    EventHandler<StreamStatusChangedEventArgs> value2 = (EventHandler<StreamStatusChangedEventArgs>)Delegate.Remove(
-                        comparand,value );
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<StreamStatusChangedEventArgs>>(
-                        ref this.StreamStatusChangedHandler,value2,comparand );
+                    handler = Interlocked.CompareExchange( ref this.StreamStatusChangedHandler,
+                        (EventHandler<StreamStatusChangedEventArgs>)Delegate.Remove( comparand,value ),comparand );
                 } while( handler != comparand );
             }
         }
