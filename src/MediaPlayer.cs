@@ -162,7 +162,7 @@ namespace MediaSourcePlayer {
         /// </summary>
         private static object VolumeCoerceValueCallback(DependencyObject dependencyObject, object baseValue)
         {
-            var newVolume = ((double)baseValue);
+            var newVolume = (double)baseValue;
 
             if (newVolume > 1.0) return 1.0;
 

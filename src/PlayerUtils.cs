@@ -8,7 +8,7 @@ namespace MediaSourcePlayer
         public static void RunUiThreadAction(Action act)
         {
             if (Application.Current!=null)
-                Application.Current.Dispatcher.BeginInvoke((Delegate)act);
+                Application.Current.Dispatcher.BeginInvoke(act);
         }
     }
 }

@@ -63,7 +63,7 @@ namespace MediaSourcePlayer.MediaSource.StreamSource
                 try
                 {
                     StreamInfo.FrameSize = new FrameSize((uint)DeviceStream.ImageSize.Width, (uint)DeviceStream.ImageSize.Height);
-                    StreamInfo.Fps = (int)DeviceStream.FrameRate;
+                    StreamInfo.Fps = DeviceStream.FrameRate;
                 }
                 catch (Exception)
                 {
