@@ -122,7 +122,7 @@ namespace MediaSourcePlayer.MediaSource.StreamSource
             }
         }
         
-        private void GoToClosingState()
+        private void GoToClosedState()
         {
             CurrentState = _closedState;
         }
@@ -1050,7 +1050,7 @@ namespace MediaSourcePlayer.MediaSource.StreamSource
                 lock (this)
                 {
                     _nextOperation = Operation.Close;
-                    Context.GoToClosingState();
+                    Context.GoToClosedState();
                 }
             }
         }
@@ -1139,7 +1139,7 @@ namespace MediaSourcePlayer.MediaSource.StreamSource
 
             public override void Close()
             {
-                Context.GoToClosingState();
+                Context.GoToClosedState();
             }
         }
 
@@ -1258,7 +1258,7 @@ namespace MediaSourcePlayer.MediaSource.StreamSource
             {
                 lock (this)
                 {
-                    Context.GoToClosingState();
+                    Context.GoToClosedState();
                 }
             }
         }
